@@ -18,6 +18,9 @@ public sealed class ZentatoProduct
     /// </summary>
     public string? ProgramPath { get; set; }
 
+    /// <summary>Texto do seletor de produto (DisplayMemberPath="DisplayName").</summary>
+    public string DisplayName => Name;
+
     /// <summary>
     /// Returns the product display name.
     /// </summary>

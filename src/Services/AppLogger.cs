@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace FerramentaSuporte.Services;
 
 /// <summary>Log em arquivo em %ProgramData%\Procad\FerramentaManutencao\logs.</summary>
