@@ -33,8 +33,8 @@ public partial class ProjectRecoveryWindow : Window
         ProjectsList.Visibility = items.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
         // A new list clears the selection, so Recover stays off until the user picks again.
         BtnRecover.IsEnabled = false;
-        // An empty scan is counted as Neutral, not as a failure.
-        TelemetryService.Track("Rec", "Scan", items.Count == 0 ? Outcome.Neutral : Outcome.Success);
+        // An empty scan is counted as NothingToDo, not as a failure.
+        TelemetryService.Track("Rec", "Scan", items.Count == 0 ? Outcome.NothingToDo : Outcome.Success);
     }
 
     private void ProjectsList_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)

@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Windows;
+using FerramentaSuporte.Dialogs;
 using FerramentaSuporte.Models;
 
 namespace FerramentaSuporte.Services;

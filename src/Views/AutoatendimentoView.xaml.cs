@@ -131,7 +131,7 @@ namespace FerramentaSuporte.Views
         private void Ajuda_Click(object sender, RoutedEventArgs e)
         {
             TelemetryService.Track("Auto", "Ajuda", Outcome.Success);
-            Views.HelpWindow.ForAutoatendimento(Owner);
+            HelpWindow.ForAutoatendimento(Owner);
         }
 
         private void InstalarDotNet6_Click(object sender, RoutedEventArgs e)

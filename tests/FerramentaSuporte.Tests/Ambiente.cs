@@ -28,4 +28,27 @@ internal static class Ambiente
 
     /// <summary>Uma pasta nova e vazia para o teste.</summary>
     public static string NovaPasta() => Directory.CreateTempSubdirectory("caso-").FullName;
+
+    /// <summary>Uma instalação numa raiz temporária própria: raiz\&lt;nome&gt;.</summary>
+    public static Models.ZentatoInstallation NovaInstalacao(string nome) => new()
+    {
+        Name = nome,
+        ProgramDataPath = Directory.CreateDirectory(Path.Combine(NovaPasta(), nome)).FullName,
+    };
+
+    /// <summary>Cria o arquivo (e as pastas dele) com o texto dado.</summary>
+    public static string Escrever(string path, string texto = "x")
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, texto);
+        return path;
+    }
+
+    /// <summary>Os nomes das entradas do único .zip da Área de Trabalho que começa com o prefixo.</summary>
+    public static string[] EntradasDoZip(string prefixo)
+    {
+        var zip = Assert.Single(Directory.GetFiles(Desktop, prefixo + "*.zip"));
+        using var arquivo = System.IO.Compression.ZipFile.OpenRead(zip);
+        return arquivo.Entries.Select(e => e.FullName).Order(StringComparer.Ordinal).ToArray();
+    }
 }
