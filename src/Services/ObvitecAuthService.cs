@@ -267,6 +267,17 @@ namespace FerramentaSuporte.Services
             }
         }
 
+        /// <summary>
+        /// Ambiente do WebView2 da janela de login, com pasta de dados própria em
+        /// LocalApplicationData\Obvitec\FerramentaManutencao.
+        /// </summary>
+        public static Task<Microsoft.Web.WebView2.Core.CoreWebView2Environment> CreateWebViewEnvironmentAsync()
+        {
+            var userData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                "Obvitec", "FerramentaManutencao", "WebView2");
+            return Microsoft.Web.WebView2.Core.CoreWebView2Environment.CreateAsync(null, userData);
+        }
+
         // --------------------- tokens ---------------------
 
         private static string CreateRandomToken()
