@@ -39,6 +39,24 @@ public static class ZentatoLocator
         }
     }
 
+    /// <summary>
+    /// Preenche, pelo portal, o código das instalações que ainda não o têm. Diz se algum mudou.
+    /// </summary>
+    public static async Task<bool> ResolveMissingProductCodesAsync(
+        IReadOnlyList<ZentatoInstallation> found, CancellationToken ct)
+    {
+        var changed = false;
+        foreach (var install in found.Where(i => i.ProductCode is null))
+        {
+            if (await ZentatoLibraryApi.GetLibraryAsync(install.Name, ct).ConfigureAwait(false) is { } code)
+            {
+                install.ProductCode = code;
+                changed = true;
+            }
+        }
+        return changed;
+    }
+
     /// <summary>Código do produto: o nome numérico de um License\&lt;código&gt;.sys.</summary>
     private static int? CodigoDaLicenca(string licenseDir)
     {

@@ -1,0 +1,4 @@
+namespace FerramentaSuporte.Models;
+
+/// <summary>A conta dona de um contrato de assinatura.</summary>
+public sealed record SubscriptionAccount;
