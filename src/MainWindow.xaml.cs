@@ -37,6 +37,8 @@ public partial class MainWindow : Window
     private readonly DashboardView _dashboard = new();
     private readonly AutoatendimentoView _cliente = new();
     private readonly StatusAtivacaoView _statusAtivacao = new();
+    private readonly AssinaturasView _assinaturas = new();
+    private readonly UsuariosView _usuarios = new();
     private readonly SuporteView _suporte = new();
     private readonly InfoSistemaView _sistema = new();
     private readonly AreaElevadaView _elevada = new();
@@ -222,6 +224,10 @@ public partial class MainWindow : Window
             ShowPage(_cliente, L10n.T("App.Eyebrow.Autoatendimento"), L10n.T("App.Nav.Autoatendimento"));
         else if (sender == NavStatusAtivacao)
             ShowPage(_statusAtivacao, L10n.T("App.Eyebrow.StatusAtivacao"), L10n.T("App.Nav.StatusAtivacao"));
+        else if (sender == NavAssinaturas)
+            ShowPage(_assinaturas, L10n.T("App.Eyebrow.Assinaturas"), L10n.T("App.Nav.Assinaturas"));
+        else if (sender == NavUsuarios)
+            ShowPage(_usuarios, L10n.T("App.Eyebrow.Usuarios"), L10n.T("App.Nav.Usuarios"));
         else if (sender == NavSuporte)
             ShowPage(_suporte, L10n.T("App.Eyebrow.Suporte"), L10n.T("App.Nav.Suporte"));
         else if (sender == NavSistema)

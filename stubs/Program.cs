@@ -152,10 +152,11 @@ login.MapGet("/userinfo", async (HttpRequest r) => await UsuarioDoToken(r) is { 
     : Results.Unauthorized());
 
 // ---------------- feed de atualização (HTTPS) ----------------
-login.MapGet("/feed/{arquivo}", (string arquivo) =>
+var feed = Path.Combine(AppContext.BaseDirectory, "feed") + Path.DirectorySeparatorChar;
+login.MapGet("/feed/{**arquivo}", (string arquivo) =>
 {
-    var caminho = Path.Combine(AppContext.BaseDirectory, "feed", Path.GetFileName(arquivo));
-    return File.Exists(caminho) ? Results.File(caminho) : Results.NotFound();
+    var caminho = Path.GetFullPath(Path.Combine(feed, arquivo));
+    return caminho.StartsWith(feed) && File.Exists(caminho) ? Results.File(caminho) : Results.NotFound();
 });
 
 // ---------------- API do portal (HTTP em 127.0.0.1) ----------------

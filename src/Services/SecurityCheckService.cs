@@ -18,6 +18,19 @@ public sealed record UnwantedProgram
 }
 
 /// <summary>
+/// Um antivírus registrado na Central de Segurança do Windows. Os dois estados ficam nulos quando
+/// o <c>productState</c> não veio.
+/// </summary>
+public sealed record AntivirusProduct
+{
+    public required string Name { get; init; }
+    public string? PathToSignedProductExe { get; init; }
+    public int ProductState { get; init; }
+    public bool? RealTimeEnabled { get; init; }
+    public bool? UpToDate { get; init; }
+}
+
+/// <summary>
 /// All three lists are required, so a constructed scan never has them unset.
 /// </summary>
 public sealed record SecurityScan
