@@ -24,7 +24,8 @@ builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.Converters.Ad
 var app = builder.Build();
 
 var web = new JsonSerializerOptions(JsonSerializerDefaults.Web);
-var dados = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "dados.json")))!.AsObject();
+var dados = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "dados.json")),
+    documentOptions: new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip })!.AsObject();
 var usuarios = dados["users"].Deserialize<List<Usuario>>(web)!;
 var clientes = dados["clients"].Deserialize<List<Cliente>>(web)!;
 var chave = new SymmetricSecurityKey(RandomNumberGenerator.GetBytes(32));

@@ -92,7 +92,7 @@ public class SistemaTests
         var original = File.ReadAllText(config);
         void Feed(string url)
         {
-            var json = JsonNode.Parse(original)!;
+            var json = JsonNode.Parse(original, documentOptions: new() { CommentHandling = System.Text.Json.JsonCommentHandling.Skip })!;
             json["Update"]!["FeedBaseUrl"] = url;
             File.WriteAllText(config, json.ToJsonString());
         }
