@@ -59,7 +59,13 @@ public partial class MainWindow : Window
         AppLogger.Info("Ferramenta de Manutenção iniciada.");
 
         // Changed may fire off the UI thread, so the refresh is marshalled through the Dispatcher.
-        ObvitecSession.Changed += (_, _) => Dispatcher.BeginInvoke(RefreshUserChip);
+        ObvitecSession.Changed += (_, _) => Dispatcher.BeginInvoke(() =>
+        {
+            RefreshUserChip();
+            // Com alguém conectado, o portal já responde: busca os códigos que ainda faltam.
+            if (ObvitecSession.IsAuthenticated && InstallSelector.ItemsSource is IReadOnlyList<ZentatoInstallation> found)
+                _ = ResolveProductCodesAsync(found);
+        });
         RefreshUserChip();
         // The restore runs unawaited; its result comes back through the Changed event.
         _ = ObvitecSession.TryRestoreAsync();

@@ -1,7 +1,10 @@
 // Stand-in do portal do fornecedor (API v1), do seu login OpenID Connect e do feed de atualização,
-// que não podem ser obtidos aqui. Serve o contrato de shared/DESIGN.md §4 a partir de dados.json,
-// emite e confere tokens próprios (chave criada na partida), filtra e pagina de verdade e serve a
-// pasta feed/. Os endereços vêm de appsettings.json (o mesmo que o programa usa para falar com ele).
+// que não podem ser obtidos aqui. Serve, a partir de dados.json, os caminhos que o programa chama:
+// v1/portal/accounts/{id} (+ /contacts, /profile, /subscriptions), v1/portal/libraries?name=,
+// v1/serial-numbers, o login (.well-known/openid-configuration, authorize, token, userinfo) e
+// feed/latest.json. Emite e confere tokens próprios (chave criada na partida), filtra e pagina de
+// verdade e serve a pasta feed/. Os endereços vêm de appsettings.json (o mesmo que o programa usa
+// para falar com ele).
 using System.Collections.Concurrent;
 using System.Security.Claims;
 using System.Security.Cryptography;
