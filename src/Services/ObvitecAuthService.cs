@@ -304,7 +304,7 @@ namespace FerramentaSuporte.Services
 
             // A missing or non-integer "expires_in" falls back to 3600 seconds, so ExpiresAtUtc
             // always ends up one hour after the response when the provider omits it.
-            var expiresIn = root.TryGetProperty("expires_in", out var e) && e.TryGetInt32(out var s) ? s : 3600;
+            var expiresIn = root.TryGetProperty("expires_in", out var e) && e.ValueKind == JsonValueKind.Number && e.TryGetInt32(out var s) ? s : 3600;
             // Providers may leave refresh_token out of a refresh response; the previous token is
             // then kept, so the session stays renewable. On the first login previous is null, and
             // refreshToken stays null unless the provider sends one.
@@ -334,10 +334,10 @@ namespace FerramentaSuporte.Services
         /// </summary>
         private static ObvitecUser BuildUser(Dictionary<string, string> claims, string fallbackLogin, string accessToken, string? refreshToken, int expiresIn, ObvitecUser? previous)
         {
-            // The substring match runs before the exact-key lookup below. Any claim whose key
-            // contains "username" (for example a schema-style URI) wins over "name". Dictionary
-            // order decides when several keys match.
-            var name = MatchContains(claims, "username"); // claim completo "com nome e sobrenome" (SSO)
+            // The substring match runs before the exact-key lookup below. A schema-style claim
+            // whose key contains "/username" wins over "name"; preferred_username (a login) does
+            // not match it. Dictionary order decides when several keys match.
+            var name = MatchContains(claims, "/username"); // claim completo "com nome e sobrenome" (SSO)
             if (string.IsNullOrWhiteSpace(name))
                 name = FirstNonEmpty(claims, "name", "http://schemas.xmlsoap.org/ws/2005/05/identity/claims/name", "preferred_username", "unique_name", "upn");
             if (string.IsNullOrWhiteSpace(name))
@@ -350,9 +350,8 @@ namespace FerramentaSuporte.Services
             var email = MatchContains(claims, "emailaddress") // claim completo de e-mail
                      ?? FirstNonEmpty(claims, "email", "emails", "upn", "preferred_username");
 
-            // This only fills in values that are null. An empty string from the given/family join
-            // is not null, so it reaches the whitespace check below instead.
-            name ??= previous?.DisplayName;
+            // An empty string from the given/family join also takes the previous name.
+            if (string.IsNullOrWhiteSpace(name)) name = previous?.DisplayName;
             email ??= previous?.Email;
 
             // Último fallback: o login digitado. Reduz a parte antes do "@" só quando é um e-mail.

@@ -95,13 +95,14 @@ public static class ObvitecSession
                 lock (Gate)
                 {
                     // A login that finished during the refresh wins, and the older cached session
-                    // is dropped instead of overwriting it.
+                    // is dropped instead of overwriting it. SignIn runs under the same lock, so a
+                    // login cannot land between the check and it.
                     if (_user is not null)
                         return; // usuário logou enquanto a rede respondia — não sobrescreve.
-                }
 
-                AppLogger.Info($"Área Elevada: sessão restaurada do cache para '{result.User!.DisplayName}'.");
-                SignIn(result.User!);
+                    AppLogger.Info($"Área Elevada: sessão restaurada do cache para '{result.User!.DisplayName}'.");
+                    SignIn(result.User!);
+                }
             }
             else if (result.ErrorKey is "Elev.Error.InvalidCredentials" or "Elev.Error.NoRefreshToken")
             {
@@ -217,10 +218,10 @@ public static class ObvitecSession
                     if (_renewCts is null || _renewCts.Token != ct)
                         return; // sessão encerrada ou reaberta enquanto renovava.
                     _user = user;
+                    // Each renewal rewrites the cache, which stores the newest refresh token if the
+                    // provider rotates it. Saved under the lock, so a SignOut clears it afterwards.
+                    ObvitecSessionStore.Save(user);
                 }
-                // Each renewal rewrites the cache, which stores the newest refresh token if the
-                // provider rotates it.
-                ObvitecSessionStore.Save(user);
                 Changed?.Invoke(null, EventArgs.Empty);
                 continue;
             }

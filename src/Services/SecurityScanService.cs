@@ -165,7 +165,8 @@ public static class SecurityScanService
                 new ManagementScope(@"\\.\root\SecurityCenter2"),
                 new ObjectQuery("SELECT * FROM AntiVirusProduct"));
 
-            foreach (ManagementObject product in searcher.Get())
+            using ManagementObjectCollection products = searcher.Get();
+            foreach (ManagementObject product in products)
             {
                 // Each WMI object is disposed inside the loop, including the ones skipped for
                 // having no display name.

@@ -165,7 +165,8 @@ public static class SystemInfoService
     private static IEnumerable<ManagementBaseObject> Consultar(string wql, string escopo = @"root\cimv2")
     {
         using var searcher = new ManagementObjectSearcher(escopo, wql);
-        foreach (var item in searcher.Get()) yield return item;
+        using var itens = searcher.Get();
+        foreach (var item in itens) yield return item;
     }
 
     /// <summary>SSD ou HDD de cada letra de unidade (partições → discos físicos).</summary>

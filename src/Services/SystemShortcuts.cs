@@ -28,7 +28,8 @@ public static class SystemShortcuts
         const string Pdf = "Microsoft Print to PDF";
         var result = new OperationResult();
         using var searcher = new ManagementObjectSearcher($"SELECT * FROM Win32_Printer WHERE Name = '{Pdf}'");
-        foreach (ManagementObject printer in searcher.Get())
+        using var impressoras = searcher.Get();
+        foreach (ManagementObject printer in impressoras)
         {
             using (printer)
             {

@@ -35,7 +35,8 @@ public static class UpdateService
 
     /// <summary>
     /// Accepts one to four numeric parts, such as 3, 3.2 or 3.2.1.7. This keeps Version.Parse from
-    /// throwing on the feed value and limits what can be placed in the MSI file name.
+    /// throwing on the feed value (a single part is parsed as "3.0") and limits what can be placed
+    /// in the MSI file name.
     /// </summary>
     private static readonly Regex VersionPattern = new(@"^[0-9]+(\.[0-9]+){0,3}$",
         RegexOptions.Compiled);
@@ -72,7 +73,7 @@ public static class UpdateService
             }
 
             Version currentVersion = Normalize(Assembly.GetExecutingAssembly().GetName().Version ?? new Version(0, 0));
-            Version latestVersion = Normalize(Version.Parse(version));
+            Version latestVersion = Normalize(Version.Parse(version.Contains('.') ? version : version + ".0"));
             // An equal version, or a downgrade offered by the feed, is never installed.
             if (latestVersion <= currentVersion)
             {
@@ -292,7 +293,7 @@ public static class UpdateService
         };
 
         // This native block must stay alive across both WinVerifyTrust calls, since data.pFile
-        // points into it. It is freed only in the finally block.
+        // points into it. It and its path string are freed only in the finally block.
         IntPtr pFileInfo = Marshal.AllocHGlobal(Marshal.SizeOf<WinTrustFileInfo>());
         try
         {
@@ -321,6 +322,8 @@ public static class UpdateService
         }
         finally
         {
+            // Releases the path string that StructureToPtr marshaled into the block.
+            Marshal.DestroyStructure<WinTrustFileInfo>(pFileInfo);
             Marshal.FreeHGlobal(pFileInfo);
         }
     }

@@ -115,13 +115,12 @@ namespace FerramentaSuporte.Views
         private void Logout_Click(object sender, RoutedEventArgs e)
         {
             // Encerrar a sessão não é erro: o flag evita o aviso de "sessão expirada",
-            // que só faz sentido quando ela caiu sozinha.
+            // que só faz sentido quando ela caiu sozinha. Render roda com o flag ligado e zera
+            // _wasAuthenticated, então o Render enfileirado pelo Changed também não avisa.
             _signingOut = true;
-            try { ObvitecSession.SignOut(); }
+            try { ObvitecSession.SignOut(); HideError(); Render(); }
             finally { _signingOut = false; }
             TelemetryService.Track("Elev", "Logout", Outcome.Success);
-            HideError();
-            Render();
         }
 
         /// <summary>Alterna os dois estados e preenche os dados da sessão.</summary>

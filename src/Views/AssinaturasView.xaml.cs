@@ -73,6 +73,8 @@ public partial class AssinaturasView : System.Windows.Controls.UserControl, IMai
         // session cannot render after the screen has changed state.
         _cts?.Cancel();
         _cts = null;
+        // The cancelled load no longer counts as running, so the new load below is not refused.
+        _loading = false;
 
         // Configuration is checked before sign-in, so an unconfigured service reports that first
         // even when nobody is signed in.
@@ -98,8 +100,8 @@ public partial class AssinaturasView : System.Windows.Controls.UserControl, IMai
 
     private async System.Threading.Tasks.Task LoadAsync(System.Threading.CancellationToken ct)
     {
-        // At most one load runs at a time; the flag and the disabled Refresh button are reset in
-        // finally on every path.
+        // At most one load that nobody cancelled runs at a time (Reload clears the flag when it
+        // cancels); the flag and the disabled Refresh button are reset in finally on every path.
         if (_loading)
         {
             return;

@@ -59,6 +59,8 @@ public partial class UsuariosView : UserControl, IMaintenanceView
         // context.
         _cts?.Cancel();
         _cts = null;
+        // The cancelled load no longer counts as running, so the new load below is not refused.
+        _loading = false;
         HeaderCards.Visibility = Visibility.Collapsed;
         // Clears a notice left over from an earlier error or portal fallback.
         ShowNotice(null);
@@ -89,8 +91,8 @@ public partial class UsuariosView : UserControl, IMaintenanceView
 
     private async Task LoadAsync(int accountId, CancellationToken ct)
     {
-        // If a load is still running, this call returns at once, and the running load keeps its
-        // own token.
+        // If a load that nobody cancelled is still running, this call returns at once; Reload
+        // clears the flag when it cancels one.
         if (_loading)
         {
             return;
