@@ -207,22 +207,22 @@ public static class UpdateService
         string path = Path.Combine(AppContext.BaseDirectory, "appsettings.json");
         // A missing file, missing section, blank URL or non-HTTPS URL all return the same result:
         // update disabled.
-        if (!File.Exists(path)) return ((string?)null, Array.Empty<string>());
+        if (!File.Exists(path)) return (null, Array.Empty<string>());
 
         using FileStream fs = File.OpenRead(path);
         JsonDocumentOptions options = new() { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true };
         using JsonDocument doc = JsonDocument.Parse(fs, options);
-        if (!doc.RootElement.TryGetProperty("Update", out JsonElement update)) return ((string?)null, Array.Empty<string>());
+        if (!doc.RootElement.TryGetProperty("Update", out JsonElement update)) return (null, Array.Empty<string>());
 
         string? baseUrl = null;
         if (update.TryGetProperty("FeedBaseUrl", out JsonElement v)) baseUrl = v.GetString()?.Trim().TrimEnd('/');
-        if (string.IsNullOrWhiteSpace(baseUrl)) return ((string?)null, Array.Empty<string>());
+        if (string.IsNullOrWhiteSpace(baseUrl)) return (null, Array.Empty<string>());
         if (!Uri.TryCreate(baseUrl, UriKind.Absolute, out Uri? parsed) || parsed.Scheme != Uri.UriSchemeHttps)
         {
             // Só HTTPS: o manifesto do feed (SHA-256) trafega por
             // esta URL. Configuração insegura → atualização desligada.
             AppLogger.Error($"Atualização: FeedBaseUrl precisa ser HTTPS — ignorando '{baseUrl}'.");
-            return ((string?)null, Array.Empty<string>());
+            return (null, Array.Empty<string>());
         }
 
         string[] thumbprints = Array.Empty<string>();

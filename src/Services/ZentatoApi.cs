@@ -80,11 +80,11 @@ public static class ZentatoApi
 
     /// <summary>Conta do usuário logado ou null se não logado / sem claim.</summary>
     public static int? CurrentAccountId =>
-        int.TryParse(ObvitecSession.CurrentUser?.Account, out var id) ? id : (int?)null;
+        int.TryParse(ObvitecSession.CurrentUser?.Account, out var id) ? id : null;
 
     /// <summary>Id do usuário logado, null se não logado / sem claim.</summary>
     public static int? CurrentUserId =>
-        int.TryParse(ObvitecSession.CurrentUser?.Id, out var id) ? id : (int?)null;
+        int.TryParse(ObvitecSession.CurrentUser?.Id, out var id) ? id : null;
 
     /// <summary>
     /// GET autenticado. Monta <c>{BaseUrl}/{path}</c> + querystring (parâmetros nulos/vazios

@@ -40,7 +40,7 @@ public partial class UsuariosView : UserControl, IMaintenanceView
     {
         InitializeComponent();
         // The session event may fire off the UI thread, so the reload is queued on the dispatcher.
-        ObvitecSession.Changed += (_, _) => Dispatcher.BeginInvoke((Action)Reload);
+        ObvitecSession.Changed += (_, _) => Dispatcher.BeginInvoke(Reload);
         // Loading happens on every Loaded, so the list is fetched again each time the view is
         // shown.
         Loaded += (_, _) => Reload();
