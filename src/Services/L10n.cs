@@ -41,8 +41,7 @@ public static class L10n
         {
             // A valid saved override wins over the OS language; an invalid or unreadable override
             // falls back to detection.
-            var requested = LoadOverride() ?? DetectFromOs();
-            Current = requested;
+            Current = LoadOverride() ?? DetectFromOs();
         }
         catch (Exception ex)
         {

@@ -138,8 +138,7 @@ namespace FerramentaSuporte.Services
 
             // Every key and value is percent-escaped, so a redirect URI or a multi-word scope
             // reaches the provider intact (spaces become %20).
-            var url = ep.Authorize + "?" + string.Join("&", q.Select(f => Uri.EscapeDataString(f.Key) + "=" + Uri.EscapeDataString(f.Value)));
-            return url;
+            return ep.Authorize + "?" + string.Join("&", q.Select(f => Uri.EscapeDataString(f.Key) + "=" + Uri.EscapeDataString(f.Value)));
         }
 
         /// <summary>Troca o <c>code</c> do redirect pelo access/id/refresh token e monta o usuário.</summary>

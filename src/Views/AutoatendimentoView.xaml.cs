@@ -144,8 +144,7 @@ namespace FerramentaSuporte.Views
 
         private void ProjetosNaoSincronizam_Click(object sender, RoutedEventArgs e)
         {
-            var opKey = "Auto.Sync.Operation";
-            var op = L10n.T(opKey);
+            var op = L10n.T("Auto.Sync.Operation");
             // This check runs after the operation name is resolved but before any dialog. A
             // missing installation never reaches the confirm or the "not running" prompt.
             if (_install == null)
@@ -270,8 +269,7 @@ namespace FerramentaSuporte.Views
 
         private void SubstituirUpdate_Click(object sender, RoutedEventArgs e)
         {
-            var opKey = "Auto.SubstituirUpdate.Operation";
-            var op = L10n.T(opKey);
+            var op = L10n.T("Auto.SubstituirUpdate.Operation");
 
             // 1) Instruções de coleta do update.exe; o cliente pode ir ao site e voltar com o arquivo.
             var intro = AppDialog.ConfirmYNC(
@@ -356,8 +354,7 @@ namespace FerramentaSuporte.Views
 
         private void SubstituirDb_Click(object sender, RoutedEventArgs e)
         {
-            var opKey = "Auto.SubstituirDb.Operation";
-            var op = L10n.T(opKey);
+            var op = L10n.T("Auto.SubstituirDb.Operation");
             if (_install == null)
             {
                 Ui.Warn(L10n.T("Ui.NoInstall"));
@@ -410,8 +407,7 @@ namespace FerramentaSuporte.Views
 
         private void CriarAtalho_Click(object sender, RoutedEventArgs e)
         {
-            var opKey = "Auto.Atalho.Operation";
-            var op = L10n.T(opKey);
+            var op = L10n.T("Auto.Atalho.Operation");
 
             // Atalho roda sem uma instalação selecionada: o executável vem do produto escolhido aqui.
             var products = ZentatoProductLocator.Discover()
