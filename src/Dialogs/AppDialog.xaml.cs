@@ -53,7 +53,7 @@ public partial class AppDialog : Window
         // Each variant reads three resources: a strong accent (icon glyph),
         // a soft tint (the badge circle behind the glyph), and an eyebrow
         // label that mentally classifies the message at a glance.
-        string accentKey, softKey, eyebrowKey;
+        string accentKey, softKey, eyebrow;
         // The glyph is a single icon-font code point picked per kind; an unknown kind falls
         // through to the Question style.
         string glyph;
@@ -64,26 +64,26 @@ public partial class AppDialog : Window
                 softKey = "AccentSoftBrush";
                 // The eyebrow text is localized before it is upper-cased, so translations keep
                 // their own casing rules until then.
-                eyebrowKey = L10n.T("Dialog.Eyebrow.Info");
+                eyebrow = L10n.T("Dialog.Eyebrow.Info");
                 glyph = char.ConvertFromUtf32(0xe946);
                 break;
             case IconKind.Warning:
                 accentKey = "WarnBrush";
                 softKey = "WarnSoftBrush";
-                eyebrowKey = L10n.T("Dialog.Eyebrow.Warning");
+                eyebrow = L10n.T("Dialog.Eyebrow.Warning");
                 glyph = char.ConvertFromUtf32(0xe7ba);
                 break;
             case IconKind.Error:
                 accentKey = "FailBrush";
                 softKey = "FailSoftBrush";
-                eyebrowKey = L10n.T("Dialog.Eyebrow.Error");
+                eyebrow = L10n.T("Dialog.Eyebrow.Error");
                 glyph = char.ConvertFromUtf32(0xea39);
                 break;
             case IconKind.Question:
             default:
                 accentKey = "AccentBrush";
                 softKey = "AccentSoftBrush";
-                eyebrowKey = L10n.T("Dialog.Eyebrow.Question");
+                eyebrow = L10n.T("Dialog.Eyebrow.Question");
                 glyph = char.ConvertFromUtf32(0xe9ce);
                 break;
         }
@@ -93,7 +93,7 @@ public partial class AppDialog : Window
         // here must exist.
         StatusIcon.Foreground = (Brush)FindResource(accentKey);
         IconWrap.Background = (Brush)FindResource(softKey);
-        EyebrowText.Text = eyebrowKey.ToUpperInvariant();
+        EyebrowText.Text = eyebrow.ToUpperInvariant();
     }
 
     // ----- Button layout -----------------------------------------------------

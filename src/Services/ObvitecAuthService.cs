@@ -17,7 +17,7 @@ namespace FerramentaSuporte.Services
     /// <summary>
     /// Autenticação OIDC (authorization code + PKCE, ver Docs/Elevada-Login-Externo-em-C#.md).
     /// Implementado direto sobre HttpClient para não arrastar o WebView2 para os serviços —
-    /// o browser é a janela embutida do AreaElevadaWindow; aqui só monta a URL, troca o code
+    /// o browser é a janela embutida (ObvitecLoginWindow) da AreaElevadaView; aqui só monta a URL, troca o code
     /// e lê o id / access / refresh token.
     /// </summary>
     public static class ObvitecAuthService
@@ -54,7 +54,7 @@ namespace FerramentaSuporte.Services
 
         /// <summary>True quando há uma seção <c>ObvitecAuth</c>, mas ela está inválida (ex.: Authority
         /// que não é HTTPS) — e por isso esta instalação <b>não está configurada</b>. São situações
-        /// distintas, e <see cref="AreaElevadaWindow"/> precisa conseguir diferenciar as duas.</summary>
+        /// distintas, e <see cref="Views.AreaElevadaView"/> precisa conseguir diferenciar as duas.</summary>
         public static bool ConfigInvalid
         {
             get
@@ -316,11 +316,11 @@ namespace FerramentaSuporte.Services
 
             if (!string.IsNullOrWhiteSpace(endpoints.UserInfo))
             {
-                var dynamic = await FetchUserInfoClaimsAsync(endpoints.UserInfo, accessToken, ct).ConfigureAwait(false);
+                var userInfoClaims = await FetchUserInfoClaimsAsync(endpoints.UserInfo, accessToken, ct).ConfigureAwait(false);
                 // UserInfo claims overwrite token claims with the same key, compared
                 // case-insensitively. A failed UserInfo call returns an empty map, so the token
                 // claims stay as they were.
-                foreach (var kv in dynamic) claims[kv.Key] = kv.Value;
+                foreach (var kv in userInfoClaims) claims[kv.Key] = kv.Value;
             }
 
             return ObvitecAuthResult.Ok(BuildUser(claims, fallbackLogin, accessToken, refreshToken, expiresIn, previous));
@@ -615,8 +615,8 @@ namespace FerramentaSuporte.Services
                 }
                 // The discovery value takes priority; the configured UserInfoEndpoint is used only
                 // when discovery has none.
-                var ui = GetString(root, "userinfo_endpoint") ?? cfg.UserInfoEndpoint;
-                _endpoints = new Endpoints(auth, tok, ui);
+                var userInfo = GetString(root, "userinfo_endpoint") ?? cfg.UserInfoEndpoint;
+                _endpoints = new Endpoints(auth, tok, userInfo);
                 return _endpoints;
             }
             catch (Exception ex)

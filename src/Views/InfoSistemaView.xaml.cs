@@ -85,13 +85,13 @@ public partial class InfoSistemaView : UserControl, IMaintenanceView
         if (info.Gpus.Count == 0) return "Nenhuma placa de vídeo detectada.";
 
         var primary = info.PrimaryGpu;
-        bool multipleNotable = info.Gpus.Count > 1;
+        bool multipleGpus = info.Gpus.Count > 1;
         var sb = new StringBuilder();
         foreach (var gpu in info.GpusOrdered)
         {
             // The "(principal)" tag appears only when there is more than one GPU. With a single
             // card, marking it as primary would add nothing.
-            string tag = multipleNotable && ReferenceEquals(gpu, primary)
+            string tag = multipleGpus && ReferenceEquals(gpu, primary)
                 ? "  (principal)" : "";
             sb.AppendLine($"{gpu.Name}{tag}");
             sb.AppendLine($"VRAM: {gpu.VramGb:0} GB · Driver: {gpu.Driver}");

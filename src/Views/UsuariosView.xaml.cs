@@ -189,15 +189,15 @@ public partial class UsuariosView : UserControl, IMaintenanceView
 
         // Joins only the non-blank parts, e.g. a name and an e-mail give "name · e-mail"; with
         // neither, the line is left out.
-        var park = string.Join(
+        var responsible = string.Join(
             " · ",
             new[] { account.ContactName, account.ContactEmail }
                 .Where(x => !string.IsNullOrWhiteSpace(x))
                 .Select(x => x!.Trim()));
 
-        if (park.Length > 0)
+        if (responsible.Length > 0)
         {
-            lines.Add(L10n.T("Users.Account.Responsible", park));
+            lines.Add(L10n.T("Users.Account.Responsible", responsible));
         }
 
         // The active/inactive line is always present, so the detail text is never empty.
