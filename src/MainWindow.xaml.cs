@@ -292,7 +292,7 @@ public partial class MainWindow : Window
         try
         {
             // 350 ms for the window's hide animation to finish before the capture.
-            await System.Threading.Tasks.Task.Delay(350);
+            await Task.Delay(350);
             result = ScreenCaptureService.CaptureToDesktop();
         }
         catch (Exception ex)

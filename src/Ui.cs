@@ -1,4 +1,5 @@
 using System.Windows;
+using FerramentaSuporte.Dialogs;
 using FerramentaSuporte.Models;
 using FerramentaSuporte.Services;
 
@@ -10,12 +11,12 @@ namespace FerramentaSuporte
         public static bool Confirm(string title, string message)
         {
             // Yes is the default answer for an ordinary confirmation.
-            return FerramentaSuporte.Dialogs.AppDialog.Confirm(
+            return AppDialog.Confirm(
                 title, message, MessageBoxResult.Yes, null);
         }
 
         public static void Warn(string message)
-            => FerramentaSuporte.Dialogs.AppDialog.Warn(L10n.T("App.WindowTitle"), message, null);
+            => AppDialog.Warn(L10n.T("App.WindowTitle"), message, null);
 
         /// <summary>
         /// Verifica se o Zentato está aberto; se estiver, lista os processos encontrados
@@ -32,7 +33,7 @@ namespace FerramentaSuporte
             var listed = string.Join(", ", running);
             var msg = L10n.T("Ui.ZentatoRunning", listed);
 
-            return FerramentaSuporte.Dialogs.AppDialog.Confirm(
+            return AppDialog.Confirm(
                 operationName,
                 msg,
                 MessageBoxResult.No,

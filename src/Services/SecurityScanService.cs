@@ -3,7 +3,6 @@ using System.Management;
 using System.Text.RegularExpressions;
 using FerramentaSuporte.Models;
 using Microsoft.Win32;
-using OperationResult = FerramentaSuporte.Models.OperationResult;
 
 namespace FerramentaSuporte.Services;
 

@@ -43,8 +43,8 @@ public static class ZentatoApi
         {
             // A resposta pode vir comprimida (gzip/deflate); o handler descomprime antes da
             // desserialização.
-            AutomaticDecompression = System.Net.DecompressionMethods.GZip
-                | System.Net.DecompressionMethods.Deflate,
+            AutomaticDecompression = DecompressionMethods.GZip
+                | DecompressionMethods.Deflate,
         };
         Http = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(30) };
     }

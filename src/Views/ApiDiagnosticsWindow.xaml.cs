@@ -1,6 +1,7 @@
 using System.IO;
 using System.Text;
 using System.Windows;
+using FerramentaSuporte.Dialogs;
 using FerramentaSuporte.Services;
 using Microsoft.Win32;
 
@@ -83,11 +84,11 @@ namespace FerramentaSuporte.Views
             {
                 // UTF-8 keeps accented text in the report readable in other editors.
                 File.WriteAllText(dlg.FileName, ReportBox.Text, Encoding.UTF8);
-                FerramentaSuporte.Dialogs.AppDialog.Info(L10n.T("Diag.Title"), L10n.T("Diag.Saved", dlg.FileName), this);
+                AppDialog.Info(L10n.T("Diag.Title"), L10n.T("Diag.Saved", dlg.FileName), this);
             }
             catch (Exception ex)
             {
-                FerramentaSuporte.Dialogs.AppDialog.Error(L10n.T("Diag.Title"), ex.Message, this);
+                AppDialog.Error(L10n.T("Diag.Title"), ex.Message, this);
             }
         }
 

@@ -4,7 +4,6 @@ using System.Windows.Input;
 using System.Windows.Media.Animation;
 using FerramentaSuporte.Models;
 using FerramentaSuporte.Services;
-using WpfUserControl = System.Windows.Controls.UserControl;
 
 namespace FerramentaSuporte.Views
 {
@@ -15,7 +14,7 @@ namespace FerramentaSuporte.Views
     /// obtido por <see cref="ObvitecLoginWindow"/> e trocado pela sessão em
     /// <see cref="ObvitecAuthService"/>.
     /// </summary>
-    public partial class AreaElevadaView : WpfUserControl, IMaintenanceView
+    public partial class AreaElevadaView : UserControl, IMaintenanceView
     {
         private ZentatoInstallation? _install;
         private bool _busy;

@@ -5,16 +5,10 @@ using System.Windows;
 using System.Windows.Controls;
 using FerramentaSuporte.Models;
 using FerramentaSuporte.Services;
-using WpfButton = System.Windows.Controls.Button;
-using WpfContentControl = System.Windows.Controls.ContentControl;
-using WpfGrid = System.Windows.Controls.Grid;
-using WpfItemsControl = System.Windows.Controls.ItemsControl;
-using WpfScrollViewer = System.Windows.Controls.ScrollViewer;
-using WpfTextBox = System.Windows.Controls.TextBox;
 
 namespace FerramentaSuporte.Views;
 
-public partial class AssinaturasView : System.Windows.Controls.UserControl, IMaintenanceView
+public partial class AssinaturasView : UserControl, IMaintenanceView
 {
     // Página de assinaturas da conta Obvitec: o desktop busca os contratos (filtrando
     // por serial e status) e monta a listagem agrupada por produto, com os chips de
@@ -26,7 +20,7 @@ public partial class AssinaturasView : System.Windows.Controls.UserControl, IMai
     /// <summary>Tamanho da página da listagem.</summary>
     private const int PageSize = 25;
 
-    private System.Threading.CancellationTokenSource? _cts;
+    private CancellationTokenSource? _cts;
     private int _skip;
     private int _total;
     private bool _loading;
@@ -94,11 +88,11 @@ public partial class AssinaturasView : System.Windows.Controls.UserControl, IMai
             return;
         }
 
-        _cts = new System.Threading.CancellationTokenSource();
+        _cts = new CancellationTokenSource();
         _ = LoadAsync(_cts.Token);
     }
 
-    private async System.Threading.Tasks.Task LoadAsync(System.Threading.CancellationToken ct)
+    private async Task LoadAsync(CancellationToken ct)
     {
         // At most one load that nobody cancelled runs at a time (Reload clears the flag when it
         // cancels); the flag and the disabled Refresh button are reset in finally on every path.
@@ -384,7 +378,7 @@ public partial class AssinaturasView : System.Windows.Controls.UserControl, IMai
     /// <summary>Um contrato já traduzido para exibição no cartão de produto.</summary>
     private sealed class ContractRow
     {
-        public ContractRow(SubscriptionContract contract, System.Windows.FrameworkElement host)
+        public ContractRow(SubscriptionContract contract, FrameworkElement host)
         {
             // A null serial shows as a dash.
             SerialNumber = contract.EffectiveSerialNumber ?? "—";

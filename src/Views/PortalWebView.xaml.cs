@@ -23,7 +23,7 @@ public partial class PortalWebView : UserControl, IMaintenanceView
 	/// LocalApplicationData.</summary>
 	internal static string ProfileFolder
 	{
-		get { return System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "FerramentaManutencaoObvitec", "WebView2"); }
+		get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FerramentaManutencaoObvitec", "WebView2"); }
 	}
 
 	private bool _starting;
